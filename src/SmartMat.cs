@@ -679,7 +679,7 @@ public class SmartMat : MonoBehaviour {
 			}
 		} else {
 			for (int i = 0; i < disAnalysisAvgValues.Length; i++) {
-			int ii = i / 4, jj = i & 3;
+			int ii = i / 4 * 4, jj = i & 3;
 			float bie = 0;
 			switch (jj) {
 				case 0: {

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Threading;
 
 namespace UnityEngine
 {
@@ -60,7 +61,8 @@ namespace UnityEngine
 
         /// <summary>
         /// One frame, which is also one fixed step: Start for scripts not yet started, then
-        /// FixedUpdate, Update and the coroutines; then time advances by Time.fixedDeltaTime.
+        /// FixedUpdate, Update and the coroutines; then time advances by Time.fixedDeltaTime. Each
+        /// frame also lets a millisecond of real time pass, so the scripts' own threads keep pace.
         /// </summary>
         public static void Frame()
         {
@@ -87,6 +89,7 @@ namespace UnityEngine
                 if (Runs(mb))
                     mb.RunCoroutines();
             }
+            Thread.Sleep(1);
             Time.frameCount++;
             Time.time = (float)(Time.frameCount * (double)Time.fixedDeltaTime);
             scripts.RemoveAll(mb => !mb);
