@@ -3068,7 +3068,9 @@ public class SmartMat : MonoBehaviour {
 
 		inputPopup.Show("Enter time in seconds..", playForeTime.ToString("0.0"), (bool yes, string text) => {
 			if (yes) {
-				if (float.TryParse(text, out playForeTime)) {
+				float f;
+				if (float.TryParse(text, out f)) {
+					playForeTime = f;
 					Refresh();
 				}
 			}
