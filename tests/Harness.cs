@@ -16,6 +16,8 @@ sealed class App : IDisposable
 {
     public readonly string Dir;
     public readonly Scene Scene;
+    /// <summary>Keeps the data folder after Dispose, for a next start.</summary>
+    public bool Keep;
     readonly TextWriter _console = Console.Out;
     readonly StringWriter _log = new StringWriter();
     readonly TextWriter _out;
@@ -80,5 +82,15 @@ sealed class App : IDisposable
     {
         Engine.Shutdown();
         Console.SetOut(_console);
+        if (!Keep)
+        {
+            try
+            {
+                Directory.Delete(Dir, true);
+            }
+            catch (IOException)
+            {
+            }
+        }
     }
 }

@@ -15,7 +15,7 @@ public class MeasureJobTests
 {
     static float F(App app, string text) { return float.Parse(app.Text(text)); }
 
-    static int Count(App app) { return int.Parse(app.Text("balanceControls[0].text").Split(' ')[0]); }
+    internal static int Count(App app) { return int.Parse(app.Text("balanceControls[0].text").Split(' ')[0]); }
 
     [Fact]
     public void J7_BalanceCountsDownThenShowsTotalsAndWarnsPastTheThreshold()

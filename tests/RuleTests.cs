@@ -121,8 +121,6 @@ public class RuleTests
         Assert.Equal(new byte[] { 30, 20, 10, 255 }, fromBytes.Skip(54));
     }
 
-    static int ExceedCount(App app) { return int.Parse(app.Text("balanceControls[0].text").Split(' ')[0]); }
-
     [Fact]
     public void BalanceThresholdStepsWrapAndResetAndCountOnlySamplesPastIt()
     {
@@ -136,13 +134,13 @@ public class RuleTests
         // Along the top edge the imbalance is (4x/720 - 2)/3: 25% at x=225, 67% at x=0.
         app.Run("mouse 360 640", "click SmartMat OnEvent_ToolBalanceClick", "click SmartMat OnEvent_PlayClick 0", "frames 160");
         app.Run("mouse 225 1280", "frames 30");
-        Assert.Equal(0, ExceedCount(app));
+        Assert.Equal(0, MeasureJobTests.Count(app));
         Assert.False(app.Mat.balanceWarningBgs[0].activeSelf);
         app.Run("mouse 0 1280", "frames 30");
-        Assert.Equal(30, ExceedCount(app));
+        Assert.Equal(30, MeasureJobTests.Count(app));
         app.Run("click SmartMat OnEvent_BalanceThresholdClick 2", "frames 30");
         Assert.Equal("0", app.Text("balanceHandValue"));
-        Assert.Equal(30, ExceedCount(app));
+        Assert.Equal(30, MeasureJobTests.Count(app));
         Assert.False(app.Mat.balanceWarningBgs[0].activeSelf);
     }
 

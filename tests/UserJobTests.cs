@@ -12,7 +12,7 @@ public class UserJobTests
     public void J1_FirstStartWritesDefaultsAndTheNextReadsConfigUsersAndReferenceBack()
     {
         string dir, config;
-        using (var app = new App())
+        using (var app = new App { Keep = true })
         {
             dir = app.Dir;
             config = Path.Combine(dir, "systemConfig.json");
