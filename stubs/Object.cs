@@ -34,8 +34,6 @@ namespace UnityEngine
 
         public static void DontDestroyOnLoad(Object target) { }
 
-        public static T Instantiate<T>(T original) where T : Object { return Instantiate(original, null); }
-
         /// <summary>
         /// Clones the original's game object with its children and components; fields of the clone's
         /// scripts that pointed into the original's hierarchy point at the clone's copies.
@@ -67,8 +65,6 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new List<Component>();
         bool _active = true;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name)
         {
@@ -264,9 +260,6 @@ namespace UnityEngine
         public Quaternion rotation { get { return localRotation; } set { localRotation = value; } }
 
         public Transform parent { get { return _parent; } set { SetParent(value); } }
-        public int childCount { get { return children.Count; } }
-
-        public Transform GetChild(int index) { return children[index]; }
 
         public void SetParent(Transform newParent)
         {
