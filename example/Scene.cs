@@ -152,7 +152,9 @@ public sealed class Scene
                     Click(w[1], w[2], w.Skip(3).ToArray());
                     break;
                 case "type":
-                    Find(w[1]).GetComponent<InputField>().text = line.Trim().Length > w[0].Length + w[1].Length + 2 ? line.Trim().Substring(w[0].Length + w[1].Length + 2) : string.Empty;
+                    string rest = line.Trim();
+                    int textAt = w[0].Length + w[1].Length + 2;
+                    Find(w[1]).GetComponent<InputField>().text = rest.Length > textAt ? rest.Substring(textAt) : string.Empty;
                     break;
                 case "mouse":
                     Input.mousePosition = new Vector3(float.Parse(w[1], CultureInfo.InvariantCulture), float.Parse(w[2], CultureInfo.InvariantCulture), 0);

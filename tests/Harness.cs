@@ -75,6 +75,14 @@ sealed class App : IDisposable
         Answer(pass);
     }
 
+    /// <summary>A new user logged in, on the analyze tab in the mode that click opens.</summary>
+    public void OpenAnalyze(string modeClick)
+    {
+        Run("frames 2");
+        Login("Zed", "1");
+        Run("click SmartMat OnEvent_ToolAnalyzeClick", "click SmartMat " + modeClick, "frames 1");
+    }
+
     /// <summary>Connects the device through the toggle and waits for the first values.</summary>
     public void Connect() { Run("frames 2", "click SmartMat OnEvent_ConnDisconnClick", "frames 2"); }
 

@@ -180,9 +180,7 @@ public class MeasureJobTests
     public void J14_PointingClickSelectsTheNearestPointAndADragMovesIt()
     {
         using var app = new App();
-        app.Run("frames 2");
-        app.Login("Zed", "1");
-        app.Run("click SmartMat OnEvent_ToolAnalyzeClick", "click SmartMat OnEvent_AnalPointingClick", "frames 1");
+        app.OpenAnalyze("OnEvent_AnalPointingClick");
         // Point 4 stands at (-100, 50) from the screen's centre.
         app.Run("mouse 262 692 down", "frames 1", "mouse 262 692 up", "frames 1");
         app.Run("mouse 262 692 down", "frames 1", "mouse 302 722", "frames 1", "mouse 302 722 up", "frames 1");
@@ -200,9 +198,7 @@ public class MeasureJobTests
     public void J15_ReferenceConfigDragsZoomsPansAndIsSaved()
     {
         using var app = new App();
-        app.Run("frames 2");
-        app.Login("Zed", "1");
-        app.Run("click SmartMat OnEvent_ToolAnalyzeClick", "click SmartMat OnEvent_AnalConfigClick", "frames 1");
+        app.OpenAnalyze("OnEvent_AnalConfigClick");
         Assert.Equal("90.00", app.Text("analConfigHoriLen"));
         // Reference point 0 stands at (-225, -600) from the screen's centre.
         app.Run("mouse 135 40 down", "frames 1", "mouse 155 40", "frames 1", "mouse 155 40 up", "frames 1");

@@ -169,9 +169,7 @@ public class RuleTests
     public void PointingGradesStepAt1And3And5Cm()
     {
         using var app = new App();
-        app.Run("frames 2");
-        app.Login("Zed", "1");
-        app.Run("click SmartMat OnEvent_ToolAnalyzeClick", "click SmartMat OnEvent_AnalPointingClick", "frames 1");
+        app.OpenAnalyze("OnEvent_AnalPointingClick");
         Vector2[] points = Session.analyzePointing.points;
         points[2] = new Vector2(100, 150);
         var grades = new[] { 155, 165, 175, 176, 145 }.Select(y =>
