@@ -66,7 +66,8 @@ class RingPool
 
     public RingPool(int Capacity)
     {
-        Pool = new Object[Capacity];
+        // One slot always stays empty to tell full from empty, so Capacity values need one more.
+        Pool = new Object[Capacity + 1];
         Fore = 0;
         Back = 0;
     }

@@ -301,7 +301,11 @@ public class Session
             }
 
             // The indexer, unlike Add, replaces an existing entry with the same regId. The sorted
-            // list is searched by name and regId, so a renamed user is inserted at a new position.
+            // list is searched by name and regId, so the earlier entry is taken out first and a
+            // renamed user is inserted at its new position.
+            UserSchema earlier;
+            if (usersByRegId.TryGetValue(user.regId, out earlier))
+                usersSorted.Remove(earlier);
             usersByRegId[user.regId] = user;
             int insertedIndex = usersSorted.BinarySearch(user, userSchemaComparer);
             if (insertedIndex < 0)

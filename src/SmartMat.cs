@@ -1932,7 +1932,7 @@ public class SmartMat : MonoBehaviour {
 
 		while (threadIsProcessing) {
 			CameraRecordFrame job = null;
-			if (this._camReplayBuildStep == 1) {
+			if (this._camReplayBuildStep == 1 || terminateThreadWhenDone) {
 				lock (frameQueue) {
 					if (frameQueue.Count > 0) {
 						job = frameQueue.Dequeue();
@@ -2681,7 +2681,7 @@ public class SmartMat : MonoBehaviour {
 					text.gameObject.SetActive(_distrIsLabelOn);
 					float weight;
 					float total;
-					if (!isAvg && _disIsAvgValid) {
+					if (isAvg && _disIsAvgValid) {
 						float[] arr = _disAvgValues1;
 						total = avgLt;
 						if (pk < 2) {
@@ -2706,7 +2706,7 @@ public class SmartMat : MonoBehaviour {
 				} else {
 					float weight;
 					float total;
-					if (!isAvg && _disIsAvgValid) {
+					if (isAvg && _disIsAvgValid) {
 						weight = (j == 0) ? avgLt1st : avgLt5th;
 						total = avgLt;
 					} else {
@@ -2959,8 +2959,11 @@ public class SmartMat : MonoBehaviour {
 				bool isError = false;
 				try {
 					File.Copy(zipFilePath, finalPath);
-				} catch (Exception) {
+				} catch (Exception e) {
 					isError = true;
+					if (!File.Exists(finalPath)) {
+						toast.Show("Copy failed!\n" + e.Message);
+					}
 				}
 				if (!isError) {
 					toast.Show(string.Format("Exported and copied to {0}", fileName));

@@ -40,7 +40,7 @@ public class WebViewOpener : MonoBehaviour {
 
     private WebViewObject _webViewObject;
 
-    private void FixedUpdate() {
+    private void Update() {
         if (Application.platform != RuntimePlatform.Android) {
             return;
         }
@@ -50,7 +50,7 @@ public class WebViewOpener : MonoBehaviour {
             Interop.Instance.IsIgnoreCurrentBackKey = true;
 
             // Clearing the field lets the next Open build a fresh view.
-            Destroy(_webViewObject);
+            Destroy(_webViewObject.gameObject);
             _webViewObject = null;
         }
     }

@@ -78,10 +78,17 @@ public class MeasureJobTests
         app.Run("click SmartMat OnEvent_DistrValueModeClick", "frames 1");
         Assert.Matches(@"^Total\n\d+\.\d\nkg$", app.Text("distrLabelTotal"));
         Assert.Equal(F(app, "distrLabelLtValues[0]") * 2, float.Parse(app.Text("distrLabelTotal").Split('\n')[1]), 0.3f);
+        app.Run("click SmartMat OnEvent_DistrPercentModeClick", "mouse 720 0", "frames 1");
+        string[] live = app.Mat.distrLabelLtValues.Concat(app.Mat.distrLabelRtValues).Select(t => t.text).ToArray();
 
         app.RunUntil(() => app.Text("labelTitle") == "Enter file name for movie..");
-        app.Run("click InputView OnEvent_NoClick", "click SmartMat OnEvent_DistrPercentModeClick");
+        app.Run("click InputView OnEvent_NoClick");
         float[] avg = app.Mat.disAnalysisAvgValues.Select(t => float.Parse(t.text)).ToArray();
+        string[] after = app.Mat.distrLabelLtValues.Concat(app.Mat.distrLabelRtValues).Select(t => t.text).ToArray();
+        Assert.Equal(live.Where((t, k) => k % 8 < 4), after.Where((t, k) => k % 8 < 4));
+        int[] avgLabels = after.Where((t, k) => k % 8 >= 4).Select(int.Parse).ToArray();
+        for (int i = 0; i < 8; i++)
+            Assert.Equal(avg[i] * 100 / (avg[3] + avg[7]), avgLabels[i], 1f);
         Assert.Equal(avg[0] + avg[1] + avg[2], avg[3], 0.15f);
         Assert.Equal(avg[4] + avg[5] + avg[6], avg[7], 0.15f);
         Assert.Equal(avg[0] / 3, avg[4], 0.5f);

@@ -89,13 +89,16 @@ public class RuleTests
     }
 
     [Fact]
-    public void RingPoolsKeepOneSlotFreeAndDropTheOldestWhenFull()
+    public void RingPoolsHoldTheirCapacityAndDropTheOldestWhenFull()
     {
         var ring = new RingPool(3);
         for (int i = 1; i <= 4; i++)
             ring.Add(i);
-        Assert.Equal(2, ring.Size());
-        Assert.Equal(new object[] { 3, 4, null }, new[] { ring.Pop(), ring.Pop(), ring.Pop() });
+        Assert.Equal(3, ring.Size());
+        Assert.Equal(new object[] { 2, 3, 4, null }, new[] { ring.Pop(), ring.Pop(), ring.Pop(), ring.Pop() });
+        var one = new RingPool(1);
+        one.Add(5);
+        Assert.Equal(5, one.Pop());
 
         var slots = new object[] { "s0", "s1", "s2" };
         var reuse = new ReuseRingPool(slots);

@@ -115,6 +115,10 @@ public class UserJobTests
         app.Answer("1");
         Assert.Equal("Logged in as Zed", app.Toast);
         Assert.Equal("A00001", Session.selectedUserRegId);
+        UserSchema amy = Session.usersByRegId["A00002"];
+        amy.name = "Zoe";
+        Assert.True(Session.SaveUser(amy));
+        Assert.Equal(new[] { "Zed", "Zoe" }, Session.usersSorted.Select(u => u.name));
     }
 
     [Fact]
