@@ -229,17 +229,17 @@ public class Interop : MonoBehaviour
 
                 // left, top
 
-                float popupRatio1x = 1.0f - Mathf.Clamp(Input.mousePosition.x / Screen.width, 0.0f, 1.0f);
-                float popupRatio1y = 1.0f - popupRatio1x;
+                float ratioLeft = 1.0f - Mathf.Clamp(Input.mousePosition.x / Screen.width, 0.0f, 1.0f);
+                float ratioRight = 1.0f - ratioLeft;
 
-                float popupRatio2y = Mathf.Clamp(Input.mousePosition.y / Screen.height, 0.0f, 1.0f);
-                float popupRatio2x = 1.0f - popupRatio2y;
+                float ratioTop = Mathf.Clamp(Input.mousePosition.y / Screen.height, 0.0f, 1.0f);
+                float ratioBottom = 1.0f - ratioTop;
 
-                int h00 = Mathf.RoundToInt(popupRatio1x * popupRatio2y * edge * 10.0f);
-                int h09 = Mathf.RoundToInt(popupRatio1y * popupRatio2y * edge * 10.0f);
+                int h00 = Mathf.RoundToInt(ratioLeft * ratioTop * edge * 10.0f);
+                int h09 = Mathf.RoundToInt(ratioRight * ratioTop * edge * 10.0f);
 
-                int h30 = Mathf.RoundToInt(popupRatio1x * popupRatio2x * edge * 10.0f);
-                int h39 = Mathf.RoundToInt(popupRatio1y * popupRatio2x * edge * 10.0f);
+                int h30 = Mathf.RoundToInt(ratioLeft * ratioBottom * edge * 10.0f);
+                int h39 = Mathf.RoundToInt(ratioRight * ratioBottom * edge * 10.0f);
 
                 // line shape
 

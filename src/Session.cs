@@ -330,12 +330,12 @@ public class Session
             Util.LogMethod(1);
             try
             {
-                AndroidJavaClass jclassEvnir = new AndroidJavaClass("android.os.Environment");
-                IntPtr m_Method_getExternalStorageDirectory = AndroidJNI.GetStaticMethodID(jclassEvnir.GetRawClass(), "getExternalStorageDirectory", "()Ljava/io/File;");
-                IntPtr obj_file = AndroidJNI.CallStaticObjectMethod(jclassEvnir.GetRawClass(), m_Method_getExternalStorageDirectory, new jvalue[0]);
+                AndroidJavaClass jclassEnvironment = new AndroidJavaClass("android.os.Environment");
+                IntPtr m_Method_getExternalStorageDirectory = AndroidJNI.GetStaticMethodID(jclassEnvironment.GetRawClass(), "getExternalStorageDirectory", "()Ljava/io/File;");
+                IntPtr obj_file = AndroidJNI.CallStaticObjectMethod(jclassEnvironment.GetRawClass(), m_Method_getExternalStorageDirectory, new jvalue[0]);
                 IntPtr cls_File = AndroidJNI.GetObjectClass(obj_file);
-                IntPtr m_getAbsolutePath = AndroidJNI.GetMethodID(cls_File, "getPath", "()Ljava/lang/String;");
-                IntPtr retStr = AndroidJNI.CallObjectMethod(obj_file, m_getAbsolutePath, new jvalue[0]);
+                IntPtr m_getPath = AndroidJNI.GetMethodID(cls_File, "getPath", "()Ljava/lang/String;");
+                IntPtr retStr = AndroidJNI.CallObjectMethod(obj_file, m_getPath, new jvalue[0]);
                 // The Java string's content is copied into a managed string, so the local
                 // references below can be released right after.
                 _sdCardRoot = AndroidJNI.GetStringUTFChars(retStr);

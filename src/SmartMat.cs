@@ -32,7 +32,7 @@ public class SmartMat : MonoBehaviour {
 		public const int P12 = 9;
 	}
 
-	private enum Analyze1 {
+	private enum AnalyzeStep {
 		None,
 		T1Ready1,
 		T1StandEyesOpen,
@@ -236,7 +236,7 @@ public class SmartMat : MonoBehaviour {
 	ushort[] _zeroValues = new ushort[10];
 	/// <summary>
 	/// Latest values on device.
-	/// If _isVertialMode, it's reordered (static right side) to emulate horizontal mode. (See also _isVertialMode)
+	/// If _isVerticalMode, it's reordered (static right side) to emulate horizontal mode. (See also _isVerticalMode)
 	/// </summary>
 	ushort[] _nowSensValues = new ushort[10];
 	/// <summary>
@@ -280,8 +280,8 @@ public class SmartMat : MonoBehaviour {
 	float[] _disAvgValues1 = new float[10];
 	float[] _disAvgValues2 = new float[10];
 
-	bool _disprIsValueMode; // false -> percent mode
-	bool _disprIsGraphOn = true;
+	bool _distrIsValueMode; // false -> percent mode
+	bool _distrIsGraphOn = true;
 	bool _distrIsLabelOn = true;
 
 	bool _isSettingSoundSystem = true;
@@ -291,7 +291,7 @@ public class SmartMat : MonoBehaviour {
 	bool _isSettingBalanceVertical;
 	bool _isSettingCogVertical;
 
-	bool _isVertialMode;
+	bool _isVerticalMode;
 
 	AnalyzeDistData _analDistData = new AnalyzeDistData();
 	AnalyzeCogData _analCogData = new AnalyzeCogData();
@@ -320,12 +320,12 @@ public class SmartMat : MonoBehaviour {
 	Vector2 _dragFinal;
 	Vector2 _localPos;
 	Vector2 _screenPos;
-	Vector2 _draagBeginScreen;
+	Vector2 _dragBeginScreen;
 
 	SnapViewInfo _dragViewAnalConfig = new SnapViewInfo();
 	SnapViewInfo _dragViewAnalPoint = new SnapViewInfo();
 
-	Analyze1 _analPrevStep;
+	AnalyzeStep _analPrevStep;
 
 	float _audioWarningTime;
 
@@ -651,9 +651,9 @@ public class SmartMat : MonoBehaviour {
 					finalIndex = finalIndex * 3 / 15;
 				}
 				for (int j = 0; j < finalIndex; j++) {
-					ushort[] nowNow = this.GetRecordValues(j);
+					ushort[] nowValues = this.GetRecordValues(j);
 					for (int k = 0; k < 8; k++) {
-						values[k] += nowNow[k];
+						values[k] += nowValues[k];
 					}
 				}
 
@@ -680,27 +680,27 @@ public class SmartMat : MonoBehaviour {
 		} else {
 			for (int i = 0; i < disAnalysisAvgValues.Length; i++) {
 			int ii = i / 4 * 4, jj = i & 3;
-			float bie = 0;
+			float avg = 0;
 			switch (jj) {
 				case 0: {
-					bie = _disAvgValues1[ii];
+					avg = _disAvgValues1[ii];
 					break;
 				}
 				case 1: {
-					bie = _disAvgValues1[ii + 1];
+					avg = _disAvgValues1[ii + 1];
 					break;
 				}
 				case 2: {
-					bie = (_disAvgValues1[ii + 2] + _disAvgValues1[ii + 3]);
+					avg = (_disAvgValues1[ii + 2] + _disAvgValues1[ii + 3]);
 					break;
 				}
 				case 3: {
-					bie = (_disAvgValues1[ii] + _disAvgValues1[ii + 1] + _disAvgValues1[ii + 2] + _disAvgValues1[ii + 3]);
+					avg = (_disAvgValues1[ii] + _disAvgValues1[ii + 1] + _disAvgValues1[ii + 2] + _disAvgValues1[ii + 3]);
 					break;
 				}
 			}
-				bie *= 0.1f;
-				disAnalysisAvgValues[i].text = string.Format("{0:0.0}", bie);
+				avg *= 0.1f;
+				disAnalysisAvgValues[i].text = string.Format("{0:0.0}", avg);
 			}
 		}
 	}
@@ -915,7 +915,7 @@ public class SmartMat : MonoBehaviour {
 				}
 			}
 
-			int[] amsg = new int[12] {
+			int[] muscleGrades = new int[12] {
 				grades[0],
 				grades[1],
 				grades[2],
@@ -930,7 +930,7 @@ public class SmartMat : MonoBehaviour {
 				_analDistData.partDatas[7].grade,
 			};
 			for (int i = 0; i < 12; i++) {
-				int g = amsg[i];
+				int g = muscleGrades[i];
 				Color c = analGradeColors[Mathf.Clamp(g, 1, 4) - 1];
 				analMuscleSimpleImages[i].color = new Color(c.r, c.g, c.b, 0.7f);
 			}
@@ -1415,7 +1415,7 @@ public class SmartMat : MonoBehaviour {
 				_nowSensValues[i] = (ushort)int.Parse(sensorValues.Substring(i * 4, 4), NumberStyles.HexNumber);
 			}
 
-			if (_isVertialMode) {
+			if (_isVerticalMode) {
 				Array.Copy(_nowSensValues, _tmpSensValues, 8);
 
 				_nowSensValues[0] = _tmpSensValues[0];
@@ -1512,7 +1512,7 @@ public class SmartMat : MonoBehaviour {
 		}
 		_localPos = localPos;
 		_screenPos = screenPos;
-		_draagBeginScreen = screenPos;
+		_dragBeginScreen = screenPos;
 		_isDragMoved = false;
 
 		drv.dragPointIndex = _analSelectedPoint;
@@ -1599,7 +1599,7 @@ public class SmartMat : MonoBehaviour {
 		}
 
 		if (!_isDragMoved) {
-			if ((screenPos - _draagBeginScreen).magnitude < 10) {
+			if ((screenPos - _dragBeginScreen).magnitude < 10) {
 				return;
 			}
 			_isDragMoved = true;
@@ -1772,7 +1772,7 @@ public class SmartMat : MonoBehaviour {
 			UpdateFragDistr();
 			UpdateFragCamera();
 			UpdateFragSetting();
-			UpdateFragAnalyze1();
+			UpdateFragAnalyze();
 		}
 
 		if (currFrag != Frag.Analyze && _isPlaying && _playMode == 1) {
@@ -2071,7 +2071,7 @@ public class SmartMat : MonoBehaviour {
 		Vector3 zv = Vector3.zero;
 		Vector2[] prevPos = new Vector2[] { zv, zv, zv };
 
-		float[] means = new float[3];
+		float[] movements = new float[3];
 
 		for (int i = fromIndex; i <= toIndex; i++) {
 			ushort[] nowData = GetRecordValues(i);
@@ -2101,12 +2101,12 @@ public class SmartMat : MonoBehaviour {
 				if (i == fromIndex) {
 					prevPos[k] = nowPos;
 				}
-				means[k] += (nowPos - prevPos[k]).magnitude;
+				movements[k] += (nowPos - prevPos[k]).magnitude;
 				prevPos[k] = nowPos;
 			}
 		}
 
-		return means;
+		return movements;
 	}
 
 	private Vector2[] GetAnalyzeCogMeanVector(int fromIndex, int toIndex) {
@@ -2219,7 +2219,7 @@ public class SmartMat : MonoBehaviour {
 		}
 	}
 
-	private void UpdateFragAnalyze1() {
+	private void UpdateFragAnalyze() {
 		if (currFrag != Frag.Analyze) {
 			return;
 		}
@@ -2233,22 +2233,22 @@ public class SmartMat : MonoBehaviour {
 		}
 
 		float now = Time.time - this._playStartTime;
-		Analyze1 step = Analyze1.None;
+		AnalyzeStep step = AnalyzeStep.None;
 		float tot = 0;
 
-		if (step == Analyze1.None) {
+		if (step == AnalyzeStep.None) {
 			tot = Session.systemConfig.test1Ready1Seconds;
-			if (step == Analyze1.None && now < tot) {
-				step = Analyze1.T1Ready1;
+			if (step == AnalyzeStep.None && now < tot) {
+				step = AnalyzeStep.T1Ready1;
 				analStepNameLabel.text = "Ready (Stand)";
 			} else {
 				now -= tot;
 			}
 		}
-		if (step == Analyze1.None) {
+		if (step == AnalyzeStep.None) {
 			tot = Session.systemConfig.test1Stand1Seconds;
 			if (now < tot) {
-				step = Analyze1.T1StandEyesOpen;
+				step = AnalyzeStep.T1StandEyesOpen;
 				analStepNameLabel.text = "Stand (eyes open)";
 				if (analPointImage.texture == null) {
 					Capture();
@@ -2257,18 +2257,18 @@ public class SmartMat : MonoBehaviour {
 				now -= tot;
 			}
 		}
-		if (step == Analyze1.None) {
+		if (step == AnalyzeStep.None) {
 			tot = Session.systemConfig.test1Stand2Seconds;
 			if (now < tot) {
-				step = Analyze1.T1StandEyesClosed;
+				step = AnalyzeStep.T1StandEyesClosed;
 				analStepNameLabel.text = "Stand (eyes closed)";
 			} else {
 				now -= tot;
 			}
 		}
 
-		if (step == Analyze1.None) {
-			step = Analyze1.Done;
+		if (step == AnalyzeStep.None) {
+			step = AnalyzeStep.Done;
 			analStepNameLabel.text = "Completed";
 			analStepTimeLabel.text = string.Format("{0:0.0}", 0f);
 			analStepTimeSlider.value = 0;
@@ -2279,7 +2279,7 @@ public class SmartMat : MonoBehaviour {
 
 			if (_analPrevStep != step) {
 				_analPrevStep = step;
-				if (step > Analyze1.T1Ready1) {
+				if (step > AnalyzeStep.T1Ready1) {
 					PlaySound(audioStep);
 				}
 			}
@@ -2306,8 +2306,8 @@ public class SmartMat : MonoBehaviour {
 
 		int bufSize = _recordBuffer.Size();
 		int finalIndex = Mathf.Min(bufSize - 1, GetCursorIndex());
-		int copy100PointSize = 99;
-		int copyRealSize = Mathf.Min(finalIndex + 1, copy100PointSize);
+		int copyMaxPointSize = 99;
+		int copyRealSize = Mathf.Min(finalIndex + 1, copyMaxPointSize);
 
 		_rawPointPool.Clear();
 
@@ -2316,10 +2316,10 @@ public class SmartMat : MonoBehaviour {
 			int rawTargetIndex = RAW_POINT_POOL_SIZE - copyRealSize + i;
 			int fromBackOffset = copyRealSize - 1 - i;
 
-			ushort[] nowNow1 = GetRecordValues(finalIndex - fromBackOffset);
+			ushort[] nowValues = GetRecordValues(finalIndex - fromBackOffset);
 
 			for (int j = 0; j < 3; j++) {
-				float weight = j == 0 ? GetWeightLt(nowNow1) : ((j == 1) ? GetWeightRt(nowNow1) : GetWeight(nowNow1));
+				float weight = j == 0 ? GetWeightLt(nowValues) : ((j == 1) ? GetWeightRt(nowValues) : GetWeight(nowValues));
 				data.weights[j] = weight;
 
 				float mx = _rawPointFrameSizes[j].x * 0.5f;
@@ -2349,9 +2349,9 @@ public class SmartMat : MonoBehaviour {
 
 		for (int i = copyRealSize; i < RAW_POINT_POOL_SIZE; i++) {
 			int itm = (_rawPointPool.Back + i) % RAW_POINT_POOL_SIZE;
-			RawPointData nii = (_rawPointPool.Pool[itm] as RawPointData);
+			RawPointData unused = (_rawPointPool.Pool[itm] as RawPointData);
 			for (int j = 0; j < 3; j++) {
-				nii.lines[j].gameObject.SetActive(false);
+				unused.lines[j].gameObject.SetActive(false);
 			}
 		}
 	}
@@ -2361,7 +2361,7 @@ public class SmartMat : MonoBehaviour {
 	}
 
 	private void UpdateFragBalance() {
-		ushort[] nowNow = GetCursorValues();
+		ushort[] nowValues = GetCursorValues();
 
 		// 미세하게 다르기 때문에 시작때 값을 맞춰준다.
 		float sttLt = GetWeightLt(_playStartValues);
@@ -2369,8 +2369,8 @@ public class SmartMat : MonoBehaviour {
 
 		float acc = (sttRt - sttLt) * 0.5f;
 
-		float weightLt = GetWeightLt(nowNow) + acc;
-		float weightRt = GetWeightRt(nowNow) - acc;
+		float weightLt = GetWeightLt(nowValues) + acc;
+		float weightRt = GetWeightRt(nowValues) - acc;
 		float weightDel = weightRt - weightLt;
 		float total = weightLt + weightRt;
 		float rota = (total == 0) ? 0 : (weightDel / total);
@@ -2383,9 +2383,9 @@ public class SmartMat : MonoBehaviour {
 				RectTransform rt = bar.GetComponent<RectTransform>();
 				float weight;
 				if (i == 0) {
-					weight = (j < 4) ? (nowNow[j] * 0.1f) : weightLt;
+					weight = (j < 4) ? (nowValues[j] * 0.1f) : weightLt;
 				} else {
-					weight = (j < 4) ? (nowNow[4 + j] * 0.1f) : weightRt;
+					weight = (j < 4) ? (nowValues[4 + j] * 0.1f) : weightRt;
 				}
 				rt.anchorMax = new Vector2(rt.anchorMax.x, weight / max);
 			}
@@ -2422,10 +2422,10 @@ public class SmartMat : MonoBehaviour {
 		// exceed checker!!
 		int finalIndex = GetFinalIndex() + 1;
 		while (_balExceedCrawl < finalIndex) {
-			nowNow = GetRecordValues(_balExceedCrawl);
+			nowValues = GetRecordValues(_balExceedCrawl);
 
-			weightLt = GetWeightLt(nowNow) + acc;
-			weightRt = GetWeightRt(nowNow) - acc;
+			weightLt = GetWeightLt(nowValues) + acc;
+			weightRt = GetWeightRt(nowValues) - acc;
 			weightDel = weightRt - weightLt;
 			total = weightLt + weightRt;
 			rota = (total == 0) ? 0 : (weightDel / total);
@@ -2457,8 +2457,8 @@ public class SmartMat : MonoBehaviour {
 
 		int bufSize = _recordBuffer.Size();
 		int finalIndex = Mathf.Min(bufSize - 1, GetCursorIndex());
-		int copy100PointSize = 199;
-		int copyRealSize = Mathf.Min(finalIndex + 1, copy100PointSize);
+		int copyMaxPointSize = 199;
+		int copyRealSize = Mathf.Min(finalIndex + 1, copyMaxPointSize);
 
 		_cogTrackPointPool.Clear();
 
@@ -2469,7 +2469,7 @@ public class SmartMat : MonoBehaviour {
 			CogTrackPointData data = _cogTrackPointPool.Add() as CogTrackPointData;
 
 			int fromBackOffset = copyRealSize - 1 - i;
-			ushort[] nowNow = GetRecordValues(finalIndex - fromBackOffset);
+			ushort[] nowValues = GetRecordValues(finalIndex - fromBackOffset);
 
 			bool isReset = _isPlaying && !_cogHasZeroVectors && i == 0;
 
@@ -2478,20 +2478,20 @@ public class SmartMat : MonoBehaviour {
 
 				float lt, rt, lc, rc;
 				if (nm == 0) {
-					lt = (nowNow[0] + nowNow[1]) * 0.1f;
-					rt = (nowNow[4] + nowNow[5]) * 0.1f;
-					lc = (nowNow[2] + nowNow[3]) * 0.1f;
-					rc = (nowNow[6] + nowNow[7]) * 0.1f;
+					lt = (nowValues[0] + nowValues[1]) * 0.1f;
+					rt = (nowValues[4] + nowValues[5]) * 0.1f;
+					lc = (nowValues[2] + nowValues[3]) * 0.1f;
+					rc = (nowValues[6] + nowValues[7]) * 0.1f;
 				} else if (nm == 1) {
-					lt = nowNow[0] * 0.1f;
-					rt = nowNow[1] * 0.1f;
-					lc = nowNow[2] * 0.1f;
-					rc = nowNow[3] * 0.1f;
+					lt = nowValues[0] * 0.1f;
+					rt = nowValues[1] * 0.1f;
+					lc = nowValues[2] * 0.1f;
+					rc = nowValues[3] * 0.1f;
 				} else {
-					lt = nowNow[4] * 0.1f;
-					rt = nowNow[5] * 0.1f;
-					lc = nowNow[6] * 0.1f;
-					rc = nowNow[7] * 0.1f;
+					lt = nowValues[4] * 0.1f;
+					rt = nowValues[5] * 0.1f;
+					lc = nowValues[6] * 0.1f;
+					rc = nowValues[7] * 0.1f;
 				}
 
 				Vector2 zero = (_isPlayPending || isReset) ? Vector2.zero : _cogZeroVectors[j];
@@ -2543,9 +2543,9 @@ public class SmartMat : MonoBehaviour {
 
 		for (int i = copyRealSize; i < COG_TRACK_POINT_POOL_SIZE; i++) {
 			int itm = (_cogTrackPointPool.Back + i) % COG_TRACK_POINT_POOL_SIZE;
-			CogTrackPointData nii = (_cogTrackPointPool.Pool[itm] as CogTrackPointData);
+			CogTrackPointData unused = (_cogTrackPointPool.Pool[itm] as CogTrackPointData);
 			for (int j = 0; j < 3; j++) {
-				nii.rtmArray[j].gameObject.SetActive(false);
+				unused.rtmArray[j].gameObject.SetActive(false);
 			}
 		}
 
@@ -2570,11 +2570,11 @@ public class SmartMat : MonoBehaviour {
 		if (copyRealSize > 0) {
 			int toBackOffset = copyRealSize - 1;
 			ushort itm = (ushort)((_cogTrackPointPool.Back + toBackOffset) % COG_TRACK_POINT_POOL_SIZE);
-			CogTrackPointData nii = (_cogTrackPointPool.Pool[itm] as CogTrackPointData);
+			CogTrackPointData last = (_cogTrackPointPool.Pool[itm] as CogTrackPointData);
 			for (int j = 0; j < 3; j++) {
 				cogTrackPoints[j].gameObject.SetActive(true);
 				RectTransform rt = cogTrackPoints[j].GetComponent<RectTransform>();
-				rt.anchoredPosition = nii.posArray[j];
+				rt.anchoredPosition = last.posArray[j];
 			}
 
 			Util.UiActivate(cogSwitchByOutside, !isBgHide);
@@ -2608,50 +2608,43 @@ public class SmartMat : MonoBehaviour {
 	private void UpdateFragDistr() {
 		this._DisTryCalcAvgValues();
 
-		float avgLt = 0;
-		float avgLt1st = 0;
-		float avgLt5th = 0;
+		float avgTotal = 0;
+		float avgLeft = 0;
+		float avgRight = 0;
 		if (this._disIsAvgValid) {
 			float[] arr = _disAvgValues1;
-			float wTotal1 = 0;
-			float wLeft1 = 0;
-			float wRight1 = 0;
 			for (int i = 0; i < 8; i++) {
-				wTotal1 += arr[i];
+				avgTotal += arr[i];
 			}
-			wTotal1 *= 0.1f;
+			avgTotal *= 0.1f;
 			for (int i = 0; i < 4; i++) {
-				wLeft1 += arr[i];
+				avgLeft += arr[i];
 			}
-			wLeft1 *= 0.1f;
+			avgLeft *= 0.1f;
 			for (int i = 4; i < 8; i++) {
-				wRight1 += arr[i];
+				avgRight += arr[i];
 			}
-			wRight1 *= 0.1f;
-
-			avgLt = wTotal1;
-			avgLt1st = wLeft1;
-			avgLt5th = wRight1;
+			avgRight *= 0.1f;
 		}
 
-		ushort[] nowNow = GetCursorValues();
-		float weightTotal = GetWeight(nowNow);
-		float weightLeft = GetWeightLt(nowNow);
-		float weightRight = GetWeightRt(nowNow);
+		ushort[] nowValues = GetCursorValues();
+		float weightTotal = GetWeight(nowValues);
+		float weightLeft = GetWeightLt(nowValues);
+		float weightRight = GetWeightRt(nowValues);
 
 		for (int i = 0; i < 2; i++) {
 			Transform[] bars = (i == 0) ? distrLtValueBars : distrRtValueBars;
 			int org = (i == 0) ? 0 : 4;
 			for (int j = 0; j < 3; j++) {
-				bars[j].gameObject.SetActive(_disprIsGraphOn);
-				if (!_disprIsGraphOn) {
+				bars[j].gameObject.SetActive(_distrIsGraphOn);
+				if (!_distrIsGraphOn) {
 					continue;
 				}
 				float value;
 				if (j < 2) {
-					value = nowNow[org + j] * 0.1f;
+					value = nowValues[org + j] * 0.1f;
 				} else {
-					value = (nowNow[org + 2] + nowNow[org + 3]) * 0.1f;
+					value = (nowValues[org + 2] + nowValues[org + 3]) * 0.1f;
 				}
 				float percent = (weightTotal == 0) ? 0 : (value / weightTotal);
 				Transform rt = bars[j];
@@ -2683,7 +2676,7 @@ public class SmartMat : MonoBehaviour {
 					float total;
 					if (isAvg && _disIsAvgValid) {
 						float[] arr = _disAvgValues1;
-						total = avgLt;
+						total = avgTotal;
 						if (pk < 2) {
 							weight = arr[org + pk] * 0.1f;
 						} else {
@@ -2691,14 +2684,14 @@ public class SmartMat : MonoBehaviour {
 						}
 					} else {
 						if (pk < 2) {
-							weight = nowNow[org + pk] * 0.1f;
+							weight = nowValues[org + pk] * 0.1f;
 						} else {
-							weight = (nowNow[org + 2] + nowNow[org + 3]) * 0.1f;
+							weight = (nowValues[org + 2] + nowValues[org + 3]) * 0.1f;
 						}
 						total = weightTotal;
 					}
 					float percent = (total == 0) ? 0 : (weight / total);
-					if (_disprIsValueMode) {
+					if (_distrIsValueMode) {
 						text.text = string.Format("{0:0.0}", weight);
 					} else {
 						text.text = string.Format("{0}", Mathf.RoundToInt(percent * 100));
@@ -2707,8 +2700,8 @@ public class SmartMat : MonoBehaviour {
 					float weight;
 					float total;
 					if (isAvg && _disIsAvgValid) {
-						weight = (j == 0) ? avgLt1st : avgLt5th;
-						total = avgLt;
+						weight = (j == 0) ? avgLeft : avgRight;
+						total = avgTotal;
 					} else {
 						weight = (j == 0) ? weightLeft : weightRight;
 						total = weightTotal;
@@ -2719,7 +2712,7 @@ public class SmartMat : MonoBehaviour {
 			}
 		}
 
-		if (_disprIsValueMode) {
+		if (_distrIsValueMode) {
 			distrLabelTotal.text = string.Format("Total\n{0:0.0}\n{1}", weightTotal, weightUnit);
 		} else {
 			distrLabelTotal.text = "Total\n100\n%";
@@ -2995,7 +2988,7 @@ public class SmartMat : MonoBehaviour {
 		}
 
 		if (currFrag == Frag.Analyze) {
-			this._isVertialMode = false;
+			this._isVerticalMode = false;
 		}
 
 		if (_isPlayPending) {
@@ -3013,14 +3006,14 @@ public class SmartMat : MonoBehaviour {
 		} else {
 			_isPlayPending = true;
 			_playMode = playMode;
-			this._isVertialMode = false;
+			this._isVerticalMode = false;
 			switch (currFrag) {
 				case Frag.Balance: {
-					this._isVertialMode = this._isSettingBalanceVertical;
+					this._isVerticalMode = this._isSettingBalanceVertical;
 					break;
 				}
 				case Frag.Cog: {
-					this._isVertialMode = this._isSettingCogVertical;
+					this._isVerticalMode = this._isSettingCogVertical;
 					break;
 				}
 			}
@@ -3524,7 +3517,7 @@ public class SmartMat : MonoBehaviour {
 			return;
 		}
 
-		_disprIsValueMode = true;
+		_distrIsValueMode = true;
 		Refresh();
 		toast.Show("Value mode");
 	}
@@ -3534,7 +3527,7 @@ public class SmartMat : MonoBehaviour {
 			return;
 		}
 
-		_disprIsValueMode = false;
+		_distrIsValueMode = false;
 		Refresh();
 		toast.Show("Percent mode");
 	}
@@ -3564,9 +3557,9 @@ public class SmartMat : MonoBehaviour {
 			return;
 		}
 
-		this._disprIsGraphOn = !this._disprIsGraphOn;
+		this._distrIsGraphOn = !this._distrIsGraphOn;
 		Refresh();
-		toast.Show(string.Format("Graph: {0}", this._disprIsGraphOn ? "ON" : "OFF"));
+		toast.Show(string.Format("Graph: {0}", this._distrIsGraphOn ? "ON" : "OFF"));
 	}
 
 	public void OnEvent_DistrSwitchLabelClick() {
