@@ -143,7 +143,7 @@ public class Interop : MonoBehaviour
             // 참고 - http://answers.unity3d.com/questions/1052812/android-stops-showing-status-bar-once-androidfulls.html
 
             Screen.fullScreen = false;
-            Screen.sleepTimeout = -1; // SleepTimeout.NeverSleep;
+            Screen.sleepTimeout = SleepTimeout.NeverSleep;
         }
 
         if (_log)
@@ -177,8 +177,8 @@ public class Interop : MonoBehaviour
 
         // 화면이 꺼지지 않도록 한다.
 
-        if (Screen.sleepTimeout != -1)
-            Screen.sleepTimeout = -1; // SleepTimeout.NeverSleep;
+        if (Screen.sleepTimeout != SleepTimeout.NeverSleep)
+            Screen.sleepTimeout = SleepTimeout.NeverSleep;
 
         // 적절한 fps 제어를 하려면 vsync를 off 한다.
 

@@ -958,7 +958,7 @@ public class SmartMat : MonoBehaviour {
 			RectTransform trm = this._analConfigLines[i];
 			trm.anchoredPosition = (v1 + v2) * 0.5f;
 			trm.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, dlt.magnitude);
-			trm.localRotation = Quaternion.Euler(0, 0, Mathf.Atan2(dlt.x, dlt.y) * -57.29578f);
+			trm.localRotation = Quaternion.Euler(0, 0, Mathf.Atan2(dlt.x, dlt.y) * -Mathf.Rad2Deg);
 		}
 
 		SnapViewInfo ac = _dragViewAnalConfig;
@@ -1130,7 +1130,7 @@ public class SmartMat : MonoBehaviour {
 			RectTransform trm = this._analPointLines[i];
 			trm.anchoredPosition = (line.v1 + line.v2) * 0.5f;
 			trm.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, diff.magnitude);
-			trm.localRotation = Quaternion.Euler(0, 0, Mathf.Atan2(diff.x, diff.y) * -57.29578f);
+			trm.localRotation = Quaternion.Euler(0, 0, Mathf.Atan2(diff.x, diff.y) * -Mathf.Rad2Deg);
 		}
 
 		SnapViewInfo ap = _dragViewAnalPoint;
@@ -2342,7 +2342,7 @@ public class SmartMat : MonoBehaviour {
 					Vector2 diff = prev.points[j] - data.points[j];
 					Vector2 rawLineSize = _rawPointLineSizes[j];
 					data.lines[j].SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, diff.magnitude + rawLineSize.x);
-					data.lines[j].localRotation = Quaternion.Euler(0, 0, Mathf.Atan2(diff.x, diff.y) * -57.29578f);
+					data.lines[j].localRotation = Quaternion.Euler(0, 0, Mathf.Atan2(diff.x, diff.y) * -Mathf.Rad2Deg);
 				}
 			}
 		}
@@ -2536,7 +2536,7 @@ public class SmartMat : MonoBehaviour {
 					Vector2 diff = prev.posArray[j] - data.posArray[j];
 					Vector2 rawLineSize = _linePrefabSizeDeltas[j];
 					data.rtmArray[j].SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, diff.magnitude + rawLineSize.x);
-					data.rtmArray[j].localRotation = Quaternion.Euler(0, 0, Mathf.Atan2(diff.x, diff.y) * -57.29578f);
+					data.rtmArray[j].localRotation = Quaternion.Euler(0, 0, Mathf.Atan2(diff.x, diff.y) * -Mathf.Rad2Deg);
 				}
 			}
 		}

@@ -1,5 +1,5 @@
 // Stand-in for the engine's runtime services (UnityEngine): Application, Time, Screen, Input,
-// Debug, JsonUtility and the enums the scripts name. The host (example/) sets input and paths.
+// Debug, JsonUtility and the enums and constants the scripts name. The host (example/) sets input and paths.
 using System;
 using System.IO;
 using System.Text.Json;
@@ -58,6 +58,11 @@ namespace UnityEngine
         public static int height { get; set; } = 1280;
         public static bool fullScreen { get; set; }
         public static int sleepTimeout { get; set; }
+    }
+
+    public static class SleepTimeout
+    {
+        public const int NeverSleep = -1;
     }
 
     public static class QualitySettings
