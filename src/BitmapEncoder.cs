@@ -64,12 +64,12 @@ internal class BitmapEncoder
         i += 2; // reserved 1
         i += 2; // reserved 2
         // Pixel data starts right after the two headers, at offset 54.
-        bytes[i++] = (byte)54; // bbb - offsetToBits
-        i += 3; // bbb
+        bytes[i++] = 54; // offsetToBits
+        i += 3;
 
         // BITMAPINFOHEADER
-        bytes[i++] = (byte)40; // biSize
-        i += 3; // bbb
+        bytes[i++] = 40; // biSize
+        i += 3;
         bytes[i++] = (byte)(width >> 0);
         bytes[i++] = (byte)(width >> 8);
         bytes[i++] = (byte)(width >> 16);
@@ -78,20 +78,20 @@ internal class BitmapEncoder
         bytes[i++] = (byte)(height >> 8);
         bytes[i++] = (byte)(height >> 16);
         bytes[i++] = (byte)(height >> 24);
-        bytes[i++] = (byte)1; // biPlanes
-        bytes[i++] = (byte)0; // biPlanes
-        bytes[i++] = (byte)32; // biBitCount
-        bytes[i++] = (byte)0; // biBitCount
+        bytes[i++] = 1; // biPlanes
+        bytes[i++] = 0; // biPlanes
+        bytes[i++] = 32; // biBitCount
+        bytes[i++] = 0; // biBitCount
         // Zero means uncompressed BI_RGB.
-        i += 4; // bbb - biCompression
+        i += 4; // biCompression
         bytes[i++] = (byte)(imageSize >> 0); // biSizeImage
         bytes[i++] = (byte)(imageSize >> 8); // biSizeImage
         bytes[i++] = (byte)(imageSize >> 16); // biSizeImage
         bytes[i++] = (byte)(imageSize >> 24); // biSizeImage
-        i += 4; // bbb - biXPelsPerMeter
-        i += 4; // bbb - biYPelsPerMeter
-        i += 4; // bbb - biClrUsed
-        i += 4; // bbb - biClrImportant
+        i += 4; // biXPelsPerMeter
+        i += 4; // biYPelsPerMeter
+        i += 4; // biClrUsed
+        i += 4; // biClrImportant
 
         // BITMAPIMAGE
         System.Type eType = anyImageData.GetType().GetElementType();
@@ -108,7 +108,7 @@ internal class BitmapEncoder
                 bytes[i++] = bgrData[k + 2];
                 bytes[i++] = bgrData[k + 1];
                 bytes[i++] = bgrData[k + 0];
-                bytes[i++] = (byte)0xFF;
+                bytes[i++] = 0xFF;
             }
         }
         else if (eType == typeof(Color)) // 32bpp BGRA with float
@@ -125,7 +125,7 @@ internal class BitmapEncoder
                 bytes[i++] = (byte)(((uint)(p.b * (255 << 8)) + (1 << 7)) >> 8);
                 bytes[i++] = (byte)(((uint)(p.g * (255 << 8)) + (1 << 7)) >> 8);
                 bytes[i++] = (byte)(((uint)(p.r * (255 << 8)) + (1 << 7)) >> 8);
-                bytes[i++] = (byte)0xFF;
+                bytes[i++] = 0xFF;
             }
         }
         else if (eType == typeof(Color32)) // 32bpp BGRA with byte
@@ -140,7 +140,7 @@ internal class BitmapEncoder
                 bytes[i++] = p.b;
                 bytes[i++] = p.g;
                 bytes[i++] = p.r;
-                bytes[i++] = (byte)0xFF;
+                bytes[i++] = 0xFF;
             }
         }
 

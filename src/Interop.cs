@@ -301,8 +301,7 @@ public class Interop : MonoBehaviour
         }
         else
         {
-            result = string.Empty;
-            result = OnCallCustomCommand(methodName, argsText, result);
+            result = OnCallCustomCommand(methodName, argsText, string.Empty);
         }
 
         return result;

@@ -605,7 +605,6 @@ public class SmartMat : MonoBehaviour {
 			}
 		} else {
 			sz = new Vector2(1040f, 1040f);
-			initialPos += new Vector2(0, 0);
 		}
 
 		rt.sizeDelta = sz;
@@ -869,8 +868,6 @@ public class SmartMat : MonoBehaviour {
 			analPointingVals[11].text = GetLineLengthInCm(ps[1], ps[4]).ToString("0.0");
 
 			Vector2 u, v;
-			u = new Vector2();
-			v = new Vector2();
 			float[] mVals = new float[10];
 			int[] grades = new int[6];
 			mVals[0] = GetLineLengthDiffInCm(d.line1, d.line2);
@@ -1177,7 +1174,7 @@ public class SmartMat : MonoBehaviour {
 			if (_analConfigLines == null) {
 				_analConfigLines = new RectTransform[2];
 				for (int i = 0; i < _analConfigLines.Length; i++) {
-					_analConfigLines[i] = (RectTransform)Instantiate(analConfigLinePrefab, analConfigRoot);
+					_analConfigLines[i] = Instantiate(analConfigLinePrefab, analConfigRoot);
 					_analConfigLines[i].SetSiblingIndex(sib + i);
 					_analConfigLines[i].gameObject.SetActive(true);
 				}
@@ -1192,7 +1189,7 @@ public class SmartMat : MonoBehaviour {
 				int cnt = 14;
 				_analPointLines = new RectTransform[cnt];
 				for (int i = 0; i < _analPointLines.Length; i++) {
-					_analPointLines[i] = (RectTransform)Instantiate(analPointLinePrefab, analPointRoot);
+					_analPointLines[i] = Instantiate(analPointLinePrefab, analPointRoot);
 					_analPointLines[i].SetSiblingIndex(sib + i);
 					_analPointLines[i].gameObject.SetActive(true);
 				}
@@ -1447,7 +1444,7 @@ public class SmartMat : MonoBehaviour {
 				if (size < 10) {
 					_cursorIndex = size - 1;
 				} else {
-					float ratio = ((float)(_cursorIndex + 1) / (float)(size - 1));
+					float ratio = (float)(_cursorIndex + 1) / (size - 1);
 					if (ratio >= 0.95f) {
 						_cursorIndex = size - 1;
 					}
@@ -1468,7 +1465,7 @@ public class SmartMat : MonoBehaviour {
 			if (size < 10) {
 				this.trackSlider.value = 1.0f;
 			} else {
-				this.trackSlider.value = (float)_cursorIndex / (float)(size - 1);
+				this.trackSlider.value = (float)_cursorIndex / (size - 1);
 			}
 		}
 		this._ignoreTrackSliderChange = false;
@@ -1972,8 +1969,7 @@ public class SmartMat : MonoBehaviour {
 		}
 
 		WebCamTexture wct = camController.WebCamTexture;
-		Color32[] color;
-		color = wct.GetPixels32();
+		Color32[] color = wct.GetPixels32();
 
 		bool mirr;
 		bool rota;
@@ -2333,7 +2329,7 @@ public class SmartMat : MonoBehaviour {
 					data.lines[j].gameObject.SetActive(false);
 				}
 			} else {
-				ushort itm = (ushort)((_rawPointPool.Back + i - 1) % RAW_POINT_POOL_SIZE);
+				int itm = (_rawPointPool.Back + i - 1) % RAW_POINT_POOL_SIZE;
 				RawPointData prev = (_rawPointPool.Pool[itm] as RawPointData);
 
 				for (int j = 0; j < 3; j++) {
@@ -2527,7 +2523,7 @@ public class SmartMat : MonoBehaviour {
 					data.rtmArray[j].gameObject.SetActive(false);
 				}
 			} else {
-				ushort itm = (ushort)((_cogTrackPointPool.Back + i - 1) % COG_TRACK_POINT_POOL_SIZE);
+				int itm = (_cogTrackPointPool.Back + i - 1) % COG_TRACK_POINT_POOL_SIZE;
 				CogTrackPointData prev = (_cogTrackPointPool.Pool[itm] as CogTrackPointData);
 
 				for (int j = 0; j < 3; j++) {
@@ -2569,7 +2565,7 @@ public class SmartMat : MonoBehaviour {
 
 		if (copyRealSize > 0) {
 			int toBackOffset = copyRealSize - 1;
-			ushort itm = (ushort)((_cogTrackPointPool.Back + toBackOffset) % COG_TRACK_POINT_POOL_SIZE);
+			int itm = (_cogTrackPointPool.Back + toBackOffset) % COG_TRACK_POINT_POOL_SIZE;
 			CogTrackPointData last = (_cogTrackPointPool.Pool[itm] as CogTrackPointData);
 			for (int j = 0; j < 3; j++) {
 				cogTrackPoints[j].gameObject.SetActive(true);
@@ -3150,7 +3146,7 @@ public class SmartMat : MonoBehaviour {
 			RectTransform rt;
 			UserListElem elem;
 			if (i >= elems.Count) {
-				rt = (RectTransform)Instantiate(userListElemPrefab, userListScrollRect.content);
+				rt = Instantiate(userListElemPrefab, userListScrollRect.content);
 				elem = rt.GetComponent<UserListElem>();
 				elems.Add(elem);
 			} else {

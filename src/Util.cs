@@ -83,7 +83,7 @@ public class Util {
     var sf = st.GetFrame(depth);
     var method = sf.GetMethod();
 
-    return method.DeclaringType.Name + "." + sf.GetMethod().Name;
+    return method.DeclaringType.Name + "." + method.Name;
   }
   public static void LogMethod(int depth = 1) {
     // Adds one so that LogMethod's own frame is skipped and the default reports the method that
