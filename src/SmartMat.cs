@@ -2545,7 +2545,7 @@ public class SmartMat : MonoBehaviour {
 			}
 		}
 
-		// update threashold
+		// update threshold
 
 		if (_cogMainGraph != 0) {
 			cogTrackThreshold.gameObject.SetActive(false);
@@ -3370,7 +3370,7 @@ public class SmartMat : MonoBehaviour {
 			StartCoroutine(WaitForScreenshotGenerate(tmpCanonicalPath, 1.0f, (generated) => {
 				this._userSnapSaving = false;
 				if (!generated) {
-					toast.Show(string.Format("Snap Failed."));
+					toast.Show("Snap Failed.");
 					return;
 				}
 				inputPopup.Show("Input file name", fileNameWithoutExt, (bool yes, string newName) => {
@@ -3384,7 +3384,7 @@ public class SmartMat : MonoBehaviour {
 						toast.Show(string.Format("Sanp Saved as\r\n{0}", fileName));
 					} else {
 						File.Delete(tmpCanonicalPath);
-						toast.Show(string.Format("Snap Canceled."));
+						toast.Show("Snap Canceled.");
 					}
 				});
 			}));
